@@ -15,7 +15,9 @@ namespace LiveConnectDesktopSample
             // Blocks this thread until the parent process exits, then ends the message loop so the
             // helper closes with its parent.
             Process proc = System.Diagnostics.Process.GetProcessById(m_pid);
-            proc.WaitForExit();
+            // Polled: under Mono, WaitForExit returns at once for a process that is not a child.
+            while (!proc.HasExited)
+                System.Threading.Thread.Sleep(500);
             if (proc != null)
             {
                 proc.Close();
