@@ -182,6 +182,7 @@ namespace LiveConnectDesktopSample
                     {
                         Object obj = dict["deal"];
                         ((dynamic)obj).CancelDeal();
+                        bRet = true;
                     }
                 }
             }

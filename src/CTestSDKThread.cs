@@ -79,6 +79,7 @@ namespace LiveConnectDesktopSample
                         m_strToken = msg.Token;
                         if (true == (msg.ErrCode == 0))
                         {
+                            SearchFile("/", 10);
                         }
                         else
                         {
@@ -249,11 +250,11 @@ namespace LiveConnectDesktopSample
                         // run clears what an earlier run left behind.
                         if (f.FileName == "Test2.jpg" || f.FileName == "newDir")
                         {
-                            DeleteFile(f.ID, f.bIsFolder != 0);
+                            DeleteFile(f.ID, f.bIsFolder);
                             iFolder++;
                         }
 
-                        if (f.bIsFolder != 0)
+                        if (f.bIsFolder)
                         {
                         }
                         else
