@@ -24,8 +24,9 @@ namespace LiveConnectDesktopSample
         /// </summary>
         public static Int32 oInitPipeServer(string strName, PipeCallBack fnCallBack)
         {
+            List<NamedPipeServerStream> servers = new List<NamedPipeServerStream>();
             lock (s_servers)
-                s_servers[strName] = new List<NamedPipeServerStream>();
+                s_servers[strName] = servers;
             StartThread(() =>
             {
                 while (true)
@@ -33,12 +34,12 @@ namespace LiveConnectDesktopSample
                     NamedPipeServerStream server = new NamedPipeServerStream(strName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
                     lock (s_servers)
                     {
-                        if (!s_servers.ContainsKey(strName) || s_servers[strName] == null)
+                        if (s_servers[strName] != servers)
                         {
                             server.Dispose();
                             return;
                         }
-                        s_servers[strName].Add(server);
+                        servers.Add(server);
                     }
                     try
                     {

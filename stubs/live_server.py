@@ -110,12 +110,14 @@ class Handler(BaseHTTPRequestHandler):
             raise Refused(404, "resource_not_found", "no item %s" % item_id)
         return items[item_id]
 
+    def download_url(self, item):
+        return "http://" + self.headers["Host"] + "/download/" + quote(item["id"])
+
     def show(self, item):
-        host = "http://" + self.headers["Host"]
         folder = item["type"] == "folder"
         where = "/files/" if folder else "/content/"
         size = sum(i["size"] for i in items.values() if i["parent_id"] == item["id"]) if folder else item["size"]
-        return dict(item, size=size, upload_location=host + "/v5.0/" + quote(item["id"]) + where)
+        return dict(item, size=size, upload_location="http://" + self.headers["Host"] + "/v5.0/" + quote(item["id"]) + where)
 
     def children(self, folder_id):
         return [i for i in items.values() if i["parent_id"] == folder_id]
@@ -134,7 +136,7 @@ class Handler(BaseHTTPRequestHandler):
         if self.command == "GET" and rest == ["files"]:
             return {"data": [self.show(i) for i in self.children(item["id"])]}
         if self.command == "GET" and rest == ["content"]:
-            return {"location": "http://" + self.headers["Host"] + "/download/" + quote(item["id"])}
+            return {"location": self.download_url(item)}
         if rest:
             raise Refused(404, "request_url_invalid", "unknown address")
         if self.command == "GET":
@@ -169,7 +171,7 @@ class Handler(BaseHTTPRequestHandler):
             target = same[0] if same else new_item("file", name, target["id"])
         contents[target["id"]] = data
         target.update(size=len(data), updated_time=now())
-        return {"id": target["id"], "name": target["name"], "source": "http://" + self.headers["Host"] + "/download/" + quote(target["id"])}
+        return {"id": target["id"], "name": target["name"], "source": self.download_url(target)}
 
 
 if __name__ == "__main__":
