@@ -63,6 +63,9 @@ namespace LiveConnectDesktopSample
                     pipeDeal.Uinit();
                 if (wtd != null)
                     wtd.Abort();
+                // Under Mono the runtime's wait for the other threads after Main sometimes never
+                // returns, so the process ends here.
+                Environment.Exit(0);
             }
             catch (Exception e)
             {

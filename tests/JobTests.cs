@@ -232,6 +232,12 @@ namespace LiveConnectDesktopSample.Tests
         [Fact]
         public void ScriptedPass_RunsToItsEnd_ClearingAnEarlierPassesLeftover()
         {
+            // The pass clears leftovers before its upload only from its first page of 10, so the
+            // other tests' folders go first.
+            dynamic root = A.Ask("FIND_FIRST", "Path", "/", "fileNum", 1000);
+            A.Ask("FIND_CLOSE", "handle", root.handle);
+            foreach (dynamic f in (List<object>)root.files)
+                A.Ask("DELETE_FILE", "File", (string)f.ID);
             Upload(RandomBytes(10), "/", "Test2.jpg");
             string strDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(strDir);
