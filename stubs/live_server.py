@@ -116,7 +116,7 @@ class Handler(BaseHTTPRequestHandler):
     def show(self, item):
         folder = item["type"] == "folder"
         where = "/files/" if folder else "/content/"
-        size = sum(i["size"] for i in items.values() if i["parent_id"] == item["id"]) if folder else item["size"]
+        size = sum(i["size"] for i in self.children(item["id"])) if folder else item["size"]
         return dict(item, size=size, upload_location="http://" + self.headers["Host"] + "/v5.0/" + quote(item["id"]) + where)
 
     def children(self, folder_id):

@@ -44,11 +44,16 @@ namespace LiveConnectDesktopSample.Tests
             return resp.ID;
         }
 
-        private List<string> Names(string strPath)
+        private List<dynamic> Items(string strPath)
         {
             dynamic resp = A.Ask("FIND_FIRST", "Path", strPath, "fileNum", 1000);
             A.Ask("FIND_CLOSE", "handle", resp.handle);
-            return ((List<object>)resp.files).Select(f => (string)((dynamic)f).FileName).ToList();
+            return ((List<object>)resp.files).Cast<dynamic>().ToList();
+        }
+
+        private List<string> Names(string strPath)
+        {
+            return Items(strPath).Select(f => (string)f.FileName).ToList();
         }
 
         private dynamic Upload(byte[] bytes, string strRemote, string strName)
@@ -234,9 +239,7 @@ namespace LiveConnectDesktopSample.Tests
         {
             // The pass clears leftovers before its upload only from its first page of 10, so the
             // other tests' folders go first.
-            dynamic root = A.Ask("FIND_FIRST", "Path", "/", "fileNum", 1000);
-            A.Ask("FIND_CLOSE", "handle", root.handle);
-            foreach (dynamic f in (List<object>)root.files)
+            foreach (dynamic f in Items("/"))
                 A.Ask("DELETE_FILE", "File", (string)f.ID);
             Upload(RandomBytes(10), "/", "Test2.jpg");
             string strDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
