@@ -94,16 +94,19 @@ namespace LiveConnectDesktopSample
             bool bDeal = true;
             long iLen = 0;
             string FileID = "";
-            this.m_liveConnectClient = new LiveConnectClient(this.m_session);
-            FileID = MainForm.GetFileIDOfPath(this.m_strSrcFile);
-            // Requesting the content path returns a redirect location instead of the bytes, which
-            // are then fetched with a plain HTTP request.
-            FileID += "/content";
-            // OpenOrCreate keeps any existing bytes, and writing begins at position zero even when
-            // a range is requested, so a resumed download overwrites the start of the file.
-            Stream sWrite = new FileStream(this.m_toFile, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+            Stream sWrite = null;
             try
             {
+                this.m_liveConnectClient = new LiveConnectClient(this.m_session);
+                FileID = MainForm.GetFileIDOfPath(this.m_strSrcFile);
+                // Requesting the content path returns a redirect location instead of the bytes, which
+                // are then fetched with a plain HTTP request.
+                FileID += "/content";
+                // OpenOrCreate keeps the bytes before the offset; the rest is cut and written anew
+                // from there.
+                sWrite = new FileStream(this.m_toFile, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                sWrite.SetLength(this.m_iOffset);
+                sWrite.Seek(this.m_iOffset, SeekOrigin.Begin);
                 using (sWrite)
                 {
                     LiveOperationResult result = await this.m_liveConnectClient.GetAsync(FileID);
@@ -113,7 +116,7 @@ namespace LiveConnectDesktopSample
                     HttpWebRequest myHttpWebRequest = (HttpWebRequest)WebRequest.Create(Url);
                     myHttpWebRequest.KeepAlive = true;
                     if (this.m_iOffset > 0)
-                        myHttpWebRequest.AddRange((int)this.m_iOffset);
+                        myHttpWebRequest.AddRange(this.m_iOffset);
                     Encoding myEncoding1 = System.Text.Encoding.Default;
 
                     Stream stream = myHttpWebRequest.GetResponse().GetResponseStream();
@@ -124,18 +127,20 @@ namespace LiveConnectDesktopSample
                     long iReadLen = 0;
                     int bufferSize = 1024 * 1000;
                     Byte[] streamByte = new Byte[bufferSize]; int sd;
-                    while (!this.m_cancel.Token.IsCancellationRequested)
+                    using (stream)
                     {
-                        sd = stream.Read(streamByte, 0, bufferSize);
-                        if (sd <= 0)
-                            break;
+                        while (!this.m_cancel.Token.IsCancellationRequested)
+                        {
+                            sd = stream.Read(streamByte, 0, bufferSize);
+                            if (sd <= 0)
+                                break;
 
-                        sWrite.Write(streamByte, 0, sd);
-                        iReadLen += sd;
-                        this.m_progress.Report(new LiveOperationProgress(iReadLen, iLen));
+                            sWrite.Write(streamByte, 0, sd);
+                            iReadLen += sd;
+                            this.m_progress.Report(new LiveOperationProgress(iReadLen, iLen));
+                        }
                     }
 
-                    stream.Close();
                     // A short read or a cancel both count as failure; if the server sends no
                     // length, ContentLength is -1 and the transfer always fails.
                     if ((iReadLen != iLen) || this.m_cancel.Token.IsCancellationRequested)
@@ -150,7 +155,8 @@ namespace LiveConnectDesktopSample
                 CMyLog.Log("dl"+e.Message);
 
             }
-            sWrite.Close();
+            if (sWrite != null)
+                sWrite.Close();
             this.IsFinish = true;
             if (this.m_pPro != null)
                 this.m_pPro.DLFinish(this.m_dwID, bDeal ? 0 : 2, iLen, null, null);

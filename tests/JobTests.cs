@@ -169,12 +169,18 @@ namespace LiveConnectDesktopSample.Tests
             byte[] bytes = RandomBytes(2500000);
             string strId = Upload(bytes, "/" + NewFolder("/"), "d.bin").FileID;
             string strLocal = Path.GetTempFileName();
+            // An older, longer local copy is replaced whole.
+            File.WriteAllBytes(strLocal, RandomBytes(3000000));
             Assert.Equal(0, A.Ask("DOWNLOAD_START", "RemoteFile", strId, "LocalFile", strLocal, "DownLoadID", 11, "CallBackHandle", 12).ErrCode);
             int iProgress;
             dynamic done = A.Finish("DOWNLOADING", out iProgress);
             Assert.Equal(0, done.ErrCode);
             Assert.True(iProgress > 0);
             Assert.Equal(bytes, File.ReadAllBytes(strLocal));
+            // A local file that cannot be opened ends the transfer with ErrCode 2.
+            string strNoFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "d.bin");
+            Assert.Equal(0, A.Ask("DOWNLOAD_START", "RemoteFile", strId, "LocalFile", strNoFolder, "DownLoadID", 13, "CallBackHandle", 14).ErrCode);
+            Assert.Equal(2, A.Finish("DOWNLOADING", out iProgress).ErrCode);
         }
 
         [Fact]
