@@ -493,12 +493,13 @@ namespace LiveConnectDesktopSample
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void WriteLog(string data)
         {
-            FileStream fileStream = new FileStream("d:\\logSend.txt", FileMode.Append);
-            StreamWriter streamWriter = new StreamWriter(fileStream);
-            streamWriter.Write(data + "\n");
-            streamWriter.Flush();
-            streamWriter.Close();
-            fileStream.Close();
+            using (FileStream fileStream = new FileStream("d:\\logSend.txt", FileMode.Append))
+            {
+                StreamWriter streamWriter = new StreamWriter(fileStream);
+                streamWriter.Write(data + "\n");
+                streamWriter.Flush();
+                streamWriter.Close();
+            }
  
         }
         public static int SendMsg(Dictionary<string, object> data, String strPipe)
@@ -522,7 +523,7 @@ namespace LiveConnectDesktopSample
             if (CShowWnd.IsUsedUnicode())
                 bytes = Encoding.Unicode.GetBytes(strBuild.ToString());
             else
-                bytes = Encoding.ASCII.GetBytes(strBuild.ToString());
+                bytes = Encoding.UTF8.GetBytes(strBuild.ToString());
             iRet = CPipeDLL.oSendMsg(strPipe, bytes);
             if (iRet != 0)
             {

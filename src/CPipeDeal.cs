@@ -41,6 +41,7 @@ namespace LiveConnectDesktopSample
         public void ClosePipe()
         {
             CPipeDLL.oClosePipeServer(m_strPipeName);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -50,12 +51,13 @@ namespace LiveConnectDesktopSample
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void WriteLog(String data)
         {
-            System.IO.FileStream fs = new System.IO.FileStream("d:\\logRecv.txt", System.IO.FileMode.Append);
-            System.IO.StreamWriter sw = new System.IO.StreamWriter(fs);
-            sw.Write(data + "\n");
-            sw.Flush();
-            sw.Close();
-            fs.Close();
+            using (System.IO.FileStream fs = new System.IO.FileStream("d:\\logRecv.txt", System.IO.FileMode.Append))
+            {
+                System.IO.StreamWriter sw = new System.IO.StreamWriter(fs);
+                sw.Write(data + "\n");
+                sw.Flush();
+                sw.Close();
+            }
         }
 
         public IDictionary<string, Object> GetMsgResult(IntPtr pBuf, Int32 iBufLen)      //专门为回调接口取数据, 这个接口上层使用的是UNICode. 所以需要特殊处理
@@ -71,7 +73,7 @@ namespace LiveConnectDesktopSample
             if (CShowWnd.IsUsedUnicode())
                 result = System.Text.Encoding.Unicode.GetString(strBytes);
             else
-                result = System.Text.Encoding.ASCII.GetString(strBytes);
+                result = System.Text.Encoding.UTF8.GetString(strBytes);
             using (JsonReader reader = new JsonReader(result))
             {
                 try
@@ -94,7 +96,7 @@ namespace LiveConnectDesktopSample
             byte[] strBytes = new byte[iBufLen + 1];
             System.Runtime.InteropServices.Marshal.Copy(pBuf, strBytes, 0, iBufLen);
             strBytes[iBufLen] = 0;
-            String result = System.Text.Encoding.ASCII.GetString(strBytes);
+            String result = CShowWnd.IsUsedUnicode() ? System.Text.Encoding.Unicode.GetString(strBytes) : System.Text.Encoding.UTF8.GetString(strBytes);
 
             using (JsonReader reader = new JsonReader(result))
             {
@@ -109,9 +111,9 @@ namespace LiveConnectDesktopSample
                     Dictionary<string, object> writer_dict = new Dictionary<string, object>();
                     writer_dict["foo"] = "bar";
                     writer.WriteValue(writer_dict);
-                    strName = writer.ToString();
+                    strName = sb.ToString();
                 }
-                catch (FormatException)
+                catch (Exception)
                 {
                 }
             }
