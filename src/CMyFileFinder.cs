@@ -61,6 +61,10 @@ namespace LiveConnectDesktopSample
             Dictionary<string, Object> item;
             foreach (dynamic o in arrayList)
             {
+                if (iGetNow >= iNumber)
+                {
+                    break;
+                }
                 item = new Dictionary<string, Object>();
                 item["bIsFolder"] = IsFoldItem(o.type) ? true : false;
                 item["ID"] = o.id;
@@ -73,10 +77,6 @@ namespace LiveConnectDesktopSample
                 item["md5"] = "";
                 list.Add(item);
                 ++iGetNow;
-                if (iGetNow >= iNumber)
-                {
-                    break;
-                }
             }
 
             iGetNow = 0;

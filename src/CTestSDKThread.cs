@@ -242,13 +242,16 @@ namespace LiveConnectDesktopSample
                 else
                 {
 
-                    data1["Type"] = "FIND_NEXT";
-                    data1["fileNum"] = 10;
+                    if (bFirst)
+                    {
+                        data1["Type"] = "FIND_NEXT";
+                        data1["fileNum"] = 10;
+                    }
                     foreach (dynamic f in files)
                     {
                         // These names match what UploadFile and the DOWNLOADING step create, so a
                         // run clears what an earlier run left behind.
-                        if (f.FileName == "Test2.jpg" || f.FileName == "newDir")
+                        if (bDeleteTest && (f.FileName == "Test2.jpg" || f.FileName == "newDir"))
                         {
                             DeleteFile(f.ID, f.bIsFolder);
                             iFolder++;

@@ -69,7 +69,8 @@ namespace LiveConnectDesktopSample
             }
             catch (Exception e)
             {
-
+                CMyLog.Log("main " + e.ToString());
+                Environment.Exit(1);
             }
         }
     }
