@@ -141,6 +141,8 @@ class Handler(BaseHTTPRequestHandler):
             raise Refused(404, "request_url_invalid", "unknown address")
         if self.command == "GET":
             return self.show(item)
+        if item["id"] == ROOT and self.command != "POST":
+            raise Refused(403, "request_forbidden", "the root cannot be changed, moved or deleted")
         body = json.loads(self.data or b"{}")
         if self.command == "PUT":
             item.update({k: body[k] for k in ("name", "description", "client_updated_time") if k in body})
