@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -84,11 +86,16 @@ namespace LiveConnectDesktopSample.Tests
         [Fact]
         public void GetUrl_RedirectsToTheGivenPort_WithACodeThatSignsIn()
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create((string)A.Ask("GET_URL", "User", "u", "Port", "5123").Url);
-            request.AllowAutoRedirect = false;
+            // A plain socket, not HttpWebRequest: that one leaves Mono's timer thread running in
+            // this process, which now and then crashes the test runner as it exits.
+            Uri url = new Uri((string)A.Ask("GET_URL", "User", "u", "Port", "5123").Url);
             string strLocation;
-            using (WebResponse response = request.GetResponse())
-                strLocation = response.Headers["Location"];
+            using (TcpClient client = new TcpClient(url.Host, url.Port))
+            {
+                byte[] request = Encoding.ASCII.GetBytes("GET " + url.PathAndQuery + " HTTP/1.0\r\nHost: " + url.Authority + "\r\n\r\n");
+                client.GetStream().Write(request, 0, request.Length);
+                strLocation = Regex.Match(new StreamReader(client.GetStream()).ReadToEnd(), "Location: (\\S+)").Groups[1].Value;
+            }
             Assert.StartsWith("http://localhost:5123/?code=", strLocation);
             Assert.Equal(0, A.Ask("AUTH", "Code", new AuthResult(new Uri(strLocation)).AuthorizeCode).ErrCode);
         }
