@@ -17,6 +17,8 @@ namespace LiveConnectDesktopSample
         // Server streams (listening and connected) and client connections, by pipe name.
         private static Dictionary<string, List<NamedPipeServerStream>> s_servers = new Dictionary<string, List<NamedPipeServerStream>>();
         private static Dictionary<string, NamedPipeClientStream> s_clients = new Dictionary<string, NamedPipeClientStream>();
+        // The thread that takes each server's clients, by pipe name.
+        private static Dictionary<string, Thread> s_listeners = new Dictionary<string, Thread>();
 
         /// <summary>
         /// Takes any number of clients, each on a background thread that calls the callback once
@@ -27,7 +29,7 @@ namespace LiveConnectDesktopSample
             List<NamedPipeServerStream> servers = new List<NamedPipeServerStream>();
             lock (s_servers)
                 s_servers[strName] = servers;
-            StartThread(() =>
+            Thread listener = StartThread(() =>
             {
                 while (true)
                 {
@@ -52,14 +54,17 @@ namespace LiveConnectDesktopSample
                     StartThread(() => Serve(server, strName, fnCallBack));
                 }
             });
+            lock (s_servers)
+                s_listeners[strName] = listener;
             return 0;
         }
 
-        private static void StartThread(ThreadStart fn)
+        private static Thread StartThread(ThreadStart fn)
         {
             Thread t = new Thread(fn);
             t.IsBackground = true;
             t.Start();
+            return t;
         }
 
         private static void Serve(NamedPipeServerStream server, string strName, PipeCallBack fnCallBack)
@@ -105,14 +110,19 @@ namespace LiveConnectDesktopSample
         public static Int32 oClosePipeServer(string strName)
         {
             List<NamedPipeServerStream> servers;
+            Thread listener;
             lock (s_servers)
             {
                 if (!s_servers.TryGetValue(strName, out servers) || servers == null)
                     return 1;
                 s_servers[strName] = null;
+                listener = s_listeners[strName];
             }
             foreach (NamedPipeServerStream server in servers)
                 server.Dispose();
+            // Returns once the thread that takes clients has ended: under Mono, a process that
+            // exits while that thread is still waking from its wait may never end.
+            listener.Join();
             return 0;
         }
 
