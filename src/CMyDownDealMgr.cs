@@ -117,7 +117,7 @@ namespace LiveConnectDesktopSample
                 dict["TransedSize"] = iTransedBytes;
                 dict["IsFinish"] = false;
                 dict["Event"] = iEvent;
-                CFyncCoundPipeDeal.SendMsg(dict, m_strServerPipe);
+                CFyncCloudPipeDeal.SendMsg(dict, m_strServerPipe);
             }
         }
 
@@ -153,7 +153,7 @@ namespace LiveConnectDesktopSample
                 dict["IsFinish"] = true;
                 dict["TotalSize"] = lTotalBytes;
                 dict["TransedSize"] = lTotalBytes;
-                CFyncCoundPipeDeal.SendMsg(dict, m_strServerPipe);
+                CFyncCloudPipeDeal.SendMsg(dict, m_strServerPipe);
                 // The entry is removed only after the message is sent, and only if it existed.
                 // Later callbacks for this id are then dropped.
                 System.Threading.Monitor.Enter(m_lock);

@@ -14,7 +14,7 @@ namespace LiveConnectDesktopSample
     {
         private MainForm m_mf;
         private CPipeDeal m_pserver;
-        private CFyncCoundPipeDeal m_cloudPipe;
+        private CFyncCloudPipeDeal m_cloudPipe;
         private string m_strServerName;
         private string m_strCloudPipe;
         private CDWServerMgr m_dwMgr;
@@ -26,7 +26,7 @@ namespace LiveConnectDesktopSample
         private string m_strUser;
         private string m_strKey;
         private int m_iFindIndex;
-        public CTestSDKThread(MainForm pMF, string strPipeName, CFyncCoundPipeDeal pCloudPipe, string strUser, string strKey, bool bServer)
+        public CTestSDKThread(MainForm pMF, string strPipeName, CFyncCloudPipeDeal pCloudPipe, string strUser, string strKey, bool bServer)
         {
             m_strUser = strUser;
             m_strKey = strKey;
@@ -114,7 +114,7 @@ namespace LiveConnectDesktopSample
                             data["Token"] = m_strToken;
                             data["Event"] = 123;
                             data["DownLoadID"] = msg.DownLoadID;
-                            CFyncCoundPipeDeal.SendMsg(data, m_strCloudPipe);
+                            CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);
                         }
                         break;
                     case "DOWNLOADING":
@@ -198,14 +198,14 @@ namespace LiveConnectDesktopSample
             data["Type"] = "SPACE";
             data["Token"] = m_strToken;
             data["Event"] = 1234;
-            CFyncCoundPipeDeal.SendMsg(data, m_strCloudPipe);
+            CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);
         }
 
         void CloseAget()
         {
             var data = new Dictionary<string, object>();
             data["Type"] = "STOP";
-            CFyncCoundPipeDeal.SendMsg(data, m_strCloudPipe);
+            CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);
         }
 
         /// <summary>
@@ -278,7 +278,7 @@ namespace LiveConnectDesktopSample
             if (data1.Count > 0)
             {
                 data1["Event"] = 1236;
-                CFyncCoundPipeDeal.SendMsg(data1, m_strCloudPipe);
+                CFyncCloudPipeDeal.SendMsg(data1, m_strCloudPipe);
             }
             
             return iFolder;
@@ -292,7 +292,7 @@ namespace LiveConnectDesktopSample
             data["fileNum"] = iFileNum;
             data["Token"] = m_strToken;
             data["Event"] = 2;
-            CFyncCoundPipeDeal.SendMsg(data, m_strCloudPipe);
+            CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);
         }
 
         void DownloadFile(string strFileID, string strTo)
@@ -311,7 +311,7 @@ namespace LiveConnectDesktopSample
             data["RemoteFile"] = strFileID;
             data["CallBackHandle"] = iHandle;
             data["DownLoadID"] = iDownLoad;
-            CFyncCoundPipeDeal.SendMsg(data, m_strCloudPipe);
+            CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);
         }
 
         void MoveFile(string strFileID, string strToID)
@@ -324,7 +324,7 @@ namespace LiveConnectDesktopSample
             data["DstFile"] = strToID;
             // The moved file gets this fixed name.
             data["NewName"] = "NewXXXX";
-            CFyncCoundPipeDeal.SendMsg(data, m_strCloudPipe);
+            CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);
         }
 
         void CreateDir(string strParentID, string strName)
@@ -335,7 +335,7 @@ namespace LiveConnectDesktopSample
             data["Event"] = 6;
             data["Path"] = strParentID;
             data["NewName"] = strName;
-            CFyncCoundPipeDeal.SendMsg(data, m_strCloudPipe);
+            CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);
         }
 
         void RenameFile(string strFileID, string strNewName)
@@ -346,7 +346,7 @@ namespace LiveConnectDesktopSample
             data["Event"] = 4;
             data["FileID"] = strFileID;
             data["NewName"] = strNewName;
-            CFyncCoundPipeDeal.SendMsg(data, m_strCloudPipe);
+            CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);
         }
 
         void UpdateFileTime(string strFileID,long iTime)
@@ -359,7 +359,7 @@ namespace LiveConnectDesktopSample
             data["FileID"] = strFileID;
             // Called with 0 from the RENAME_RESP step.
             data["NewModifiedTime"] = iTime;
-            CFyncCoundPipeDeal.SendMsg(data, m_strCloudPipe);
+            CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);
         }
 
         void DeleteFile(string strFileID, bool bIsFolder)
@@ -372,7 +372,7 @@ namespace LiveConnectDesktopSample
             data["File"] = strFileID;
             // Every delete asks for permanent removal.
             data["bPermenent"] = true;
-            CFyncCoundPipeDeal.SendMsg(data, m_strCloudPipe);
+            CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);
         }
 
         void UploadFile(string strFrom, string strTo)
@@ -395,7 +395,7 @@ namespace LiveConnectDesktopSample
             data["OverWrite"] = false;
             data["FileName"] = "Test2.jpg";
             data["UploadID"] = iUpLoad;
-            CFyncCoundPipeDeal.SendMsg(data, m_strCloudPipe);        
+            CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);        
         }
 
         void Author(string strPipeName, string strUser, string strKey)
@@ -407,7 +407,7 @@ namespace LiveConnectDesktopSample
             // On the first sign-in the token is still the empty string set in the constructor.
             data["Token"] = m_strToken;
             data["Event"] = 1;
-            CFyncCoundPipeDeal.SendMsg(data, strPipeName);
+            CFyncCloudPipeDeal.SendMsg(data, strPipeName);
         }
         public void Run()
         {

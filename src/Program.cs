@@ -24,14 +24,14 @@ namespace LiveConnectDesktopSample
                 Application.SetCompatibleTextRenderingDefault(false);
 
                 MainForm proForm = new MainForm();
-                CFyncCoundPipeDeal pipeDeal = null;
+                CFyncCloudPipeDeal pipeDeal = null;
                 CTestSDKThread ts = null;
                 CWatchThread wt = null;
                 // Only the two-argument form gets a pipe handler and parent watcher; with five
                 // arguments pipeDeal stays null and nothing watches the parent.
                 if (args.Length == 2)
                 {
-                    pipeDeal = new CFyncCoundPipeDeal(proForm, args[1]);
+                    pipeDeal = new CFyncCloudPipeDeal(proForm, args[1]);
                     wt = new CWatchThread(int.Parse(args[0]));
                 }
 

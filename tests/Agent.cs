@@ -90,7 +90,7 @@ namespace LiveConnectDesktopSample.Tests
             data["Event"] = 1;
             for (int i = 0; i < pairs.Length; i += 2)
                 data[(string)pairs[i]] = pairs[i + 1];
-            Assert.Equal(0, CFyncCoundPipeDeal.SendMsg(data, (string)Start.pipeName));
+            Assert.Equal(0, CFyncCloudPipeDeal.SendMsg(data, (string)Start.pipeName));
         }
 
         public dynamic Ask(string strType, params object[] pairs)

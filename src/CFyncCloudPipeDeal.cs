@@ -8,7 +8,7 @@ using Microsoft.Live;
 using System.Collections;
 namespace LiveConnectDesktopSample
 {
-    class CFyncCoundPipeDeal
+    class CFyncCloudPipeDeal
     {
 
         ////////////变量定义
@@ -22,7 +22,7 @@ namespace LiveConnectDesktopSample
         public string m_strServer { get; private set; }
         public int PID { get; private set; }
         public string m_strPipeName { get; private set; }
-        public CFyncCoundPipeDeal(MainForm pMF, string strServerPipe)
+        public CFyncCloudPipeDeal(MainForm pMF, string strServerPipe)
         {
             m_mf = pMF;
             m_strServer = strServerPipe;
