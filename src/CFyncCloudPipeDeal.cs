@@ -33,11 +33,11 @@ namespace LiveConnectDesktopSample
 
             PID = System.Diagnostics.Process.GetCurrentProcess().Id;
             m_strPipeName = "__FYNC_SERVER_" + PID + "__";
-            m_pipe = new CPipeDeal(m_strPipeName, PipCallBackThis);
+            m_pipe = new CPipeDeal(m_strPipeName, PipeCallBackThis);
             CPipeDLL.oOpenPipe(m_strServer);
 
         }
-        public void Uinit()
+        public void Uninit()
         {
             CPipeDLL.oClosePipeHandle(m_strServer);
             m_pipe.ClosePipe();
@@ -56,18 +56,18 @@ namespace LiveConnectDesktopSample
 
             m_mf.signinLiveThread(data.Code, data.Token);
             int iCount = 0;
-            while (m_mf.m_iConnectet == MainForm.LiveConnState.eConnBegin && ++iCount<400)
+            while (m_mf.m_iConnected == MainForm.LiveConnState.eConnBegin && ++iCount<400)
             {
                 System.Threading.Thread.Sleep(500);
             }
             string strId = "", strName ="";
-            if (m_mf.m_iConnectet == MainForm.LiveConnState.eConnSuccess)
+            if (m_mf.m_iConnected == MainForm.LiveConnState.eConnSuccess)
             {
                 dic["ErrCode"] = 0;
                 dic["Token"] = m_mf.GetRefreshToken();
                 m_mf.GetUserInfo(ref strId, ref strName);
             }
-            if (m_mf.m_iConnectet == MainForm.LiveConnState.eConnTokenInvalid)
+            if (m_mf.m_iConnected == MainForm.LiveConnState.eConnTokenInvalid)
             {
                 dic["ErrCode"] = 80;
             }
@@ -381,7 +381,7 @@ namespace LiveConnectDesktopSample
         }
         //管道消息回调函数
 
-        private int PipCallBackThis(Int32 iCmd, IntPtr pBuf, int iBufLen, IntPtr pPipeName, IntPtr pCtx)
+        private int PipeCallBackThis(Int32 iCmd, IntPtr pBuf, int iBufLen, IntPtr pPipeName, IntPtr pCtx)
         {
             m_autoEvent.WaitOne();
             try

@@ -23,7 +23,7 @@ namespace LiveConnectDesktopSample
             return i;
         }
 
-        public static bool IsFoldItem(string sType)
+        public static bool IsFolderItem(string sType)
         {
             bool bRet = false;
             switch (sType)
@@ -66,7 +66,7 @@ namespace LiveConnectDesktopSample
                     break;
                 }
                 item = new Dictionary<string, Object>();
-                item["bIsFolder"] = IsFoldItem(o.type) ? true : false;
+                item["bIsFolder"] = IsFolderItem(o.type) ? true : false;
                 item["ID"] = o.id;
                 item["FileName"] = o.name;
                 item["CreateTime"] = MainForm.TransTimeString(o.created_time);

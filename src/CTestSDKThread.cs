@@ -41,7 +41,7 @@ namespace LiveConnectDesktopSample
             m_cloudPipe = pCloudPipe;
         }
 
-        public void Uinit()
+        public void Uninit()
         {
             if (null != m_strCloudPipe)
             {
@@ -71,7 +71,7 @@ namespace LiveConnectDesktopSample
                         System.Threading.Thread.Sleep(1000);
                         m_strCloudPipe = msg.pipeName;
                         CPipeDLL.oOpenPipe(m_strCloudPipe);
-                        Author(m_strCloudPipe, m_strUser, m_strKey);
+                        Authorize(m_strCloudPipe, m_strUser, m_strKey);
                         break;
                     case "AUTH_RESP":
                         // The token is stored whether or not ErrCode is 0, so a failed sign-in
@@ -201,7 +201,7 @@ namespace LiveConnectDesktopSample
             CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);
         }
 
-        void CloseAget()
+        void CloseAgent()
         {
             var data = new Dictionary<string, object>();
             data["Type"] = "STOP";
@@ -398,7 +398,7 @@ namespace LiveConnectDesktopSample
             CFyncCloudPipeDeal.SendMsg(data, m_strCloudPipe);        
         }
 
-        void Author(string strPipeName, string strUser, string strKey)
+        void Authorize(string strPipeName, string strUser, string strKey)
         {
             var data = new Dictionary<string, object>();
             data["Type"] = "AUTH";
@@ -413,12 +413,12 @@ namespace LiveConnectDesktopSample
         {
             // Polls every 200 ms until the form leaves its initial state, then tells the agent
             // pipe this client is ready.
-            while (MainForm.LiveConnState.eUIInit == m_mf.m_iConnectet)
+            while (MainForm.LiveConnState.eUIInit == m_mf.m_iConnected)
                 System.Threading.Thread.Sleep(200);
              if (null != m_cloudPipe)
               m_cloudPipe.ClientReady();
             // Either way the method returns here; the test itself runs from the pipe callback.
-            if (MainForm.LiveConnState.eConnSuccess != m_mf.m_iConnectet)
+            if (MainForm.LiveConnState.eConnSuccess != m_mf.m_iConnected)
                 return;
         }
     }

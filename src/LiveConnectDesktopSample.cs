@@ -14,12 +14,12 @@ namespace LiveConnectDesktopSample
     /// Carries the outcome of one asynchronous Live call back to a waiting thread: the event starts
     /// unsignalled and, being auto-reset, releases exactly one waiter per Set.
     /// </summary>
-    public class CMyLiveExcuteResult
+    public class CMyLiveExecuteResult
     {
         public AutoResetEvent mEvent;
         public Exception ex;
         public LiveOperationResult liveResult;
-        public CMyLiveExcuteResult()
+        public CMyLiveExecuteResult()
         {
             this.mEvent = new AutoResetEvent(false);
         }

@@ -54,7 +54,7 @@ namespace LiveConnectDesktopSample
         private const string ClientId = "000000004412A7C5";
         private static readonly string[] scopes = new string[] { "wl.signin", "wl.basic", "wl.offline_access", "wl.skydrive_update" };
 
-        public LiveConnState m_iConnectet = LiveConnState.eUIInit;
+        public LiveConnState m_iConnected = LiveConnState.eUIInit;
         private LiveAuthClient m_authClient;
         private LiveConnectClient m_liveConnectClient;
         private string m_strRefreshToken = "";
@@ -69,8 +69,8 @@ namespace LiveConnectDesktopSample
 
         private void MainForm_Load(object sender, EventArgs e)
         {
-            this.m_iConnectet = LiveConnState.eConnNone;
-            if (!CShowWnd.IsWhowMainWnd())
+            this.m_iConnected = LiveConnState.eConnNone;
+            if (!CShowWnd.IsShowMainWnd())
                 this.BeginInvoke(new MethodInvoker(this.Hide));
         }
 
@@ -111,7 +111,7 @@ namespace LiveConnectDesktopSample
         /// </summary>
         public void signinLiveThread(string strCode, string strToken)
         {
-            this.m_iConnectet = LiveConnState.eConnBegin;
+            this.m_iConnected = LiveConnState.eConnBegin;
             Thread t = new Thread(() => this.signinLive(strCode, strToken));
             t.IsBackground = true;
             t.Start();
@@ -128,7 +128,7 @@ namespace LiveConnectDesktopSample
                     this.SetSession(this.m_authClient.IntializeAsync().Result.Session);
                     if (this.AuthSession == null)
                     {
-                        this.m_iConnectet = LiveConnState.eConnTokenInvalid;
+                        this.m_iConnected = LiveConnState.eConnTokenInvalid;
                         return;
                     }
                 }
@@ -152,7 +152,7 @@ namespace LiveConnectDesktopSample
             {
                 CMyLog.Log("signin fail " + e.GetBaseException().Message);
             }
-            this.m_iConnectet = (this.AuthSession != null) ? LiveConnState.eConnSuccess : LiveConnState.eConnFail;
+            this.m_iConnected = (this.AuthSession != null) ? LiveConnState.eConnSuccess : LiveConnState.eConnFail;
         }
 
         private void AuthCompleted(AuthResult result)
@@ -172,12 +172,12 @@ namespace LiveConnectDesktopSample
         /// <summary>
         /// Starts one drive call and waits for it; null when not signed in or the call failed.
         /// </summary>
-        private LiveOperationResult ExcuteLive(Func<LiveConnectClient, Task<LiveOperationResult>> fnCall)
+        private LiveOperationResult ExecuteLive(Func<LiveConnectClient, Task<LiveOperationResult>> fnCall)
         {
             LiveConnectClient client = this.m_liveConnectClient;
             if (client == null)
                 return null;
-            CMyLiveExcuteResult res = new CMyLiveExcuteResult();
+            CMyLiveExecuteResult res = new CMyLiveExecuteResult();
             fnCall(client).ContinueWith(t =>
             {
                 if (t.Exception != null)
@@ -220,7 +220,7 @@ namespace LiveConnectDesktopSample
 
         public void GetUserInfo(ref string strId, ref string strName)
         {
-            LiveOperationResult result = this.ExcuteLive(c => c.GetAsync("me"));
+            LiveOperationResult result = this.ExecuteLive(c => c.GetAsync("me"));
             if (result != null)
             {
                 strId = (string)result.Result["id"];
@@ -231,13 +231,13 @@ namespace LiveConnectDesktopSample
         /// <summary>The raw item list of a folder, or null.</summary>
         public List<object> SearchFiles(string strPath)
         {
-            LiveOperationResult result = this.ExcuteLive(c => c.GetAsync(GetFileIDOfPath(strPath) + "/files"));
+            LiveOperationResult result = this.ExecuteLive(c => c.GetAsync(GetFileIDOfPath(strPath) + "/files"));
             return (result == null) ? null : (List<object>)result.Result["data"];
         }
 
         public IDictionary<string, object> GetFileInfo(string strPath, ref int iRet)
         {
-            LiveOperationResult result = this.ExcuteLive(c => c.GetAsync(GetFileIDOfPath(strPath)));
+            LiveOperationResult result = this.ExecuteLive(c => c.GetAsync(GetFileIDOfPath(strPath)));
             iRet = (result == null) ? 1 : 0;
             return (result == null) ? null : FileInfoTrans2Own(result);
         }
@@ -247,7 +247,7 @@ namespace LiveConnectDesktopSample
             Dictionary<string, object> folder = new Dictionary<string, object>();
             folder["name"] = strName;
             folder["description"] = strDescription;
-            LiveOperationResult result = this.ExcuteLive(c => c.PostAsync(GetFileIDOfPath(strPath), folder));
+            LiveOperationResult result = this.ExecuteLive(c => c.PostAsync(GetFileIDOfPath(strPath), folder));
             if (result == null)
                 return false;
             strNewId = (string)result.Result["id"];
@@ -258,19 +258,19 @@ namespace LiveConnectDesktopSample
         {
             Dictionary<string, object> file = new Dictionary<string, object>();
             file["name"] = strName;
-            return this.ExcuteLive(c => c.PutAsync(GetFileIDOfPath(strId), file)) != null;
+            return this.ExecuteLive(c => c.PutAsync(GetFileIDOfPath(strId), file)) != null;
         }
 
         /// <summary>The moved item's id, or "" when the move failed.</summary>
         public string MoveFile(string strSrc, string strDst)
         {
-            LiveOperationResult result = this.ExcuteLive(c => c.MoveAsync(GetFileIDOfPath(strSrc), GetFileIDOfPath(strDst)));
+            LiveOperationResult result = this.ExecuteLive(c => c.MoveAsync(GetFileIDOfPath(strSrc), GetFileIDOfPath(strDst)));
             return (result == null) ? "" : (string)result.Result["id"];
         }
 
         public bool DeleteDir(string strId)
         {
-            return this.ExcuteLive(c => c.DeleteAsync(GetFileIDOfPath(strId))) != null;
+            return this.ExecuteLive(c => c.DeleteAsync(GetFileIDOfPath(strId))) != null;
         }
 
         /// <summary>Sets the item's client time; lTime is in seconds since 1970 UTC.</summary>
@@ -278,12 +278,12 @@ namespace LiveConnectDesktopSample
         {
             Dictionary<string, object> file = new Dictionary<string, object>();
             file["client_updated_time"] = DateTimeOffset.FromUnixTimeSeconds(lTime).ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture) + "+0000";
-            return this.ExcuteLive(c => c.PutAsync(GetFileIDOfPath(strId), file)) != null;
+            return this.ExecuteLive(c => c.PutAsync(GetFileIDOfPath(strId), file)) != null;
         }
 
         public bool GetSpace(ref long lTotal, ref long lUsed)
         {
-            LiveOperationResult result = this.ExcuteLive(c => c.GetAsync("me/skydrive/quota"));
+            LiveOperationResult result = this.ExecuteLive(c => c.GetAsync("me/skydrive/quota"));
             if (result == null)
                 return false;
             lTotal = Convert.ToInt64(result.Result["quota"]);
@@ -301,7 +301,7 @@ namespace LiveConnectDesktopSample
         {
             return false;
         }
-        public static bool IsWhowMainWnd()
+        public static bool IsShowMainWnd()
         {
             return false;
         }

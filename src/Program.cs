@@ -58,9 +58,9 @@ namespace LiveConnectDesktopSample
                 // are the workers released.
                 Application.Run(proForm);
                 if (ts != null)
-                    ts.Uinit();
+                    ts.Uninit();
                 if (pipeDeal != null)
-                    pipeDeal.Uinit();
+                    pipeDeal.Uninit();
                 if (wtd != null)
                     wtd.Abort();
                 // Under Mono the runtime's wait for the other threads after Main sometimes never
