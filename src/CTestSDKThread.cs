@@ -87,11 +87,10 @@ namespace LiveConnectDesktopSample
                         }
                         break;
                     case "FIND_FIRST_RESP":
-                        var filesList = msg.Event;
                         // A reply whose Event is 2 came from SearchFile, so only that search
                         // deletes leftover test items; if any were deleted, it waits two seconds
                         // so the deletes can land before the upload.
-                        if (HandleSearchFileResp(msg, true, filesList == 2) > 0)
+                        if (HandleSearchFileResp(msg, true, msg.Event == 2) > 0)
                         {
                             System.Threading.Thread.Sleep(2000);
                         }
@@ -100,8 +99,7 @@ namespace LiveConnectDesktopSample
                         UploadFile("", "");
                         break;
                     case "FIND_NEXT_RESP":
-                        var filesList1 = msg.Event;
-                        HandleSearchFileResp(msg, false, filesList1 == 2);
+                        HandleSearchFileResp(msg, false, msg.Event == 2);
                         break;
                     case "DOWNLOAD_START_RESP":
                         string strResp = string.Format("DOWNLOAD_START_RESP id={0} , errcode={1}", msg.DownLoadID, msg.ErrCode);
@@ -124,8 +122,8 @@ namespace LiveConnectDesktopSample
                         // "newDir" under the root.
                         if (true == msg.IsFinish)
                         {
-                            string strCancel = string.Format("DDOWNLOADING FINISH id={0},errcode={1}", msg.DownLoadID, msg.ErrCode);
-                            CMyLog.Log(strCancel);
+                            string strFinish = string.Format("DDOWNLOADING FINISH id={0},errcode={1}", msg.DownLoadID, msg.ErrCode);
+                            CMyLog.Log(strFinish);
                             CreateDir("/", "newDir");
                         }
                         break;
@@ -161,11 +159,11 @@ namespace LiveConnectDesktopSample
                             // goes on to move the uploaded file into the new folder.
                             if (msg.Event == 6)
                             {
-                                string strlost = msg.ID;
+                                string strDirID = msg.ID;
                                 // Overwrites any id taken from the search, so the later folder
                                 // delete removes the folder made here.
-                                m_strOneFolder = strlost;
-                                MoveFile(m_strFileID, strlost);
+                                m_strOneFolder = strDirID;
+                                MoveFile(m_strFileID, strDirID);
                             }
                         }
                         else
@@ -390,7 +388,7 @@ namespace LiveConnectDesktopSample
             // "Test2.jpg" name are fixed. OverWrite is false, so an existing "Test2.jpg" has to be
             // deleted first.
             data["LocalFile"] = "d:\\test.jpg";
-            data["RemoteFile"] = "/"+"";
+            data["RemoteFile"] = "/";
             data["CallBackHandle"] = iHandle;
             data["OverWrite"] = false;
             data["FileName"] = "Test2.jpg";
