@@ -66,7 +66,7 @@ namespace LiveConnectDesktopSample
                     break;
                 }
                 item = new Dictionary<string, Object>();
-                item["bIsFolder"] = IsFolderItem(o.type) ? true : false;
+                item["bIsFolder"] = IsFolderItem(o.type);
                 item["ID"] = o.id;
                 item["FileName"] = o.name;
                 item["CreateTime"] = MainForm.TransTimeString(o.created_time);

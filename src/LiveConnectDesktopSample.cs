@@ -111,19 +111,18 @@ namespace LiveConnectDesktopSample
                 {
                     LiveOperationResult result = await this.m_liveConnectClient.GetAsync(FileID);
 
-                    dynamic biteData = ((IDictionary<string, object>)result.Result);
-                    string Url = biteData.location;
+                    dynamic resultData = result.Result;
+                    string Url = resultData.location;
                     HttpWebRequest myHttpWebRequest = (HttpWebRequest)WebRequest.Create(Url);
                     myHttpWebRequest.KeepAlive = true;
                     if (this.m_iOffset > 0)
                         myHttpWebRequest.AddRange(this.m_iOffset);
-                    Encoding myEncoding1 = System.Text.Encoding.Default;
 
                     Stream stream = myHttpWebRequest.GetResponse().GetResponseStream();
-                    HttpWebResponse PHttpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse();
+                    HttpWebResponse myHttpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse();
                     // For a ranged request this is the length of the remaining part, so a
                     // completed resume still compares equal to the bytes read here.
-                    iLen = PHttpWebResponse.ContentLength;
+                    iLen = myHttpWebResponse.ContentLength;
                     long iReadLen = 0;
                     int bufferSize = 1024 * 1000;
                     Byte[] streamByte = new Byte[bufferSize]; int sd;
@@ -219,13 +218,12 @@ namespace LiveConnectDesktopSample
                     OverwriteOption OverWrite = OverwriteOption.DoNotOverwrite; //do not overwrite already exists
                     if (this.m_bOverWrite)
                         OverWrite=OverwriteOption.Overwrite;
-                    LiveOperationResult LiVeResult = await this.m_liveConnectClient.UploadAsync(this.m_toFile,this.m_strName, sr,OverWrite ,
+                    LiveOperationResult uploadResult = await this.m_liveConnectClient.UploadAsync(this.m_toFile,this.m_strName, sr,OverWrite ,
                     this.m_cancel.Token, this.m_progress);
-                    CMyLog.Log(LiVeResult.RawResult);
+                    CMyLog.Log(uploadResult.RawResult);
 
-                    dynamic biteData = ((IDictionary<string, object>)LiVeResult.Result);
-                    strID = biteData.id;
-                    String strIDOwn = "/" + strID;
+                    dynamic resultData = uploadResult.Result;
+                    strID = resultData.id;
                     LiveOperationResult result = await this.m_liveConnectClient.GetAsync(strID);
                     if (result != null)
                         UploadData = MainForm.FileInfoTrans2Own(result);
@@ -252,7 +250,7 @@ namespace LiveConnectDesktopSample
             Debug.Write("DLoadProgress value=" + value.ProgressPercentage + " id=" + this.m_dwID + "\r\n");
             this.TotalBytes = value.TotalBytes;
             if (this.m_pPro != null)
-                this.m_pPro.DLProInfo(this.m_dwID, (long)value.TotalBytes, (long)value.BytesTransferred, (long)value.ProgressPercentage);
+                this.m_pPro.DLProInfo(this.m_dwID, value.TotalBytes, value.BytesTransferred, (long)value.ProgressPercentage);
         }
 
     }
