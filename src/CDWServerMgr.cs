@@ -18,17 +18,12 @@ namespace LiveConnectDesktopSample
 
         public int AddDW(ref int iEvent, ref int iCancel, ref int id)
         {
-            int hr = 0;
-            Dictionary<string, object> dw = new Dictionary<string, object>();
             // Each call takes three consecutive values: the first gives id 0, cancel 1, event 2;
             // the next gives 3, 4, 5.
             id = CDWServerMgr.s_id++;
             iCancel = CDWServerMgr.s_id++;
             iEvent = CDWServerMgr.s_id++;
-            dw["dwID"] = id;
-            dw["cancel"] = iCancel;
-            dw["event"] = iEvent;
-            return hr;
+            return 0;
         }
     }
 }

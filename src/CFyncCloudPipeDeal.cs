@@ -476,7 +476,7 @@ namespace LiveConnectDesktopSample
             System.IO.StringWriter sw = new System.IO.StringWriter(strBuild);
             Microsoft.Live.Serialization.JsonWriter jsonWriter = new Microsoft.Live.Serialization.JsonWriter(sw);
             jsonWriter.WriteValue(data);
-            return (strBuild.ToString());
+            return strBuild.ToString();
         }
         public void ClientReady()
         {

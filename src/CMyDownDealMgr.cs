@@ -58,7 +58,7 @@ namespace LiveConnectDesktopSample
         {
             bool bRet = false;
             System.Threading.Monitor.Enter(m_lock);
-            String strLog = String.Format("GetDLInfo id=" + id);
+            String strLog = "GetDLInfo id=" + id;
             CMyLog.Log(strLog);
 
             try
@@ -83,7 +83,7 @@ namespace LiveConnectDesktopSample
                 // no change
             }
 
-            strLog = String.Format("end GetDLInfo id=" + id);
+            strLog = "end GetDLInfo id=" + id;
             CMyLog.Log(strLog);
             System.Threading.Monitor.Exit(m_lock);
             return bRet;
@@ -169,7 +169,7 @@ namespace LiveConnectDesktopSample
         {
             bool bRet = false;
             System.Threading.Monitor.Enter(m_lock);
-            String strLog = String.Format("Remove id=" + id);
+            String strLog = "Remove id=" + id;
             CMyLog.Log(strLog);
 
             try
@@ -192,7 +192,7 @@ namespace LiveConnectDesktopSample
                 // no change
             }
 
-            strLog = String.Format("end Remove id=" + id);
+            strLog = "end Remove id=" + id;
             CMyLog.Log(strLog);
             System.Threading.Monitor.Exit(m_lock);
             return bRet;
